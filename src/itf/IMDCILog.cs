@@ -21,6 +21,14 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.itf
 		_MAX = TRACE
 	}
 
+	/// <summary>
+	/// int levels handed to IDCILog.write.
+	/// </summary>
+	public static class IDCILogLevel
+	{
+		public const int LL_ERROR = (int)DCILogLevel.ERROR;
+	}
+
 	public interface IDCILog
 	{
         /// <summary>

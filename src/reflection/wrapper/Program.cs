@@ -24,6 +24,13 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.util
     }
 
     [StructLayout(LayoutKind.Sequential)]
+    public struct POINT
+    {
+        public int x;
+        public int y;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
     public struct ParentProcessUtilities
     {
         // These members must match PROCESS_BASIC_INFORMATION
@@ -120,6 +127,13 @@ namespace vs.com.galretro.pam.util
         /// 当PODConsole执行指令出错
         /// </summary>
         event Func<String[], Boolean, Boolean> onError;
+    }
+
+    /// <summary>
+    /// 指令实体，由IPAMConsole传递。
+    /// </summary>
+    public class PAMConsoleCommand
+    {
     }
 
     public enum PAMConsoleType : uint
