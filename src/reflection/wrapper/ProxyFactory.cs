@@ -16,7 +16,7 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.reflection.wrapper
     public class ProxyFactory
     {
         private static ProxyFactory s_instance = new ProxyFactory();
-        private Hashtable m_htTypeMap = Hashtable.Synchronized(new Hashtable());
+        private Hashtable m_htTypeMap = new Hashtable();
         private ModuleBuilder m_mb;
 
         private ProxyFactory()
@@ -33,7 +33,7 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.reflection.wrapper
         public object Create(IProxyInvocationHandler handler, Type objType)
         {
             Type typeProxy;
-            lock (m_htTypeMap.SyncRoot)
+            lock (m_htTypeMap)
             {
                 typeProxy = (Type)m_htTypeMap[objType];
                 if (typeProxy == null)
@@ -212,7 +212,10 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.reflection.wrapper
             if (typ.IsByRef)
                 return p_MapType(typ.GetElementType(), agtpb).MakeByRefType();
             if (typ.IsArray)
-                return typ.GetArrayRank() == 1 ? p_MapType(typ.GetElementType(), agtpb).MakeArrayType() : p_MapType(typ.GetElementType(), agtpb).MakeArrayType(typ.GetArrayRank());
+            {
+                Type typElement = p_MapType(typ.GetElementType(), agtpb);
+                return typ.GetArrayRank() == 1 ? typElement.MakeArrayType() : typElement.MakeArrayType(typ.GetArrayRank());
+            }
             Type[] atypArg = typ.GetGenericArguments();
             for (int j = 0; j < atypArg.Length; j++)
                 atypArg[j] = p_MapType(atypArg[j], agtpb);
