@@ -43,17 +43,22 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.tests
             DataTable dt = new DataTable("Users");
             dt.Columns.Add("Id", typeof(int));
             dt.Columns.Add("Name", typeof(string));
-            dt.Rows.Add(1, "ann");
-            dt.Rows.Add(2, "bob");
+            dt.Columns.Add("Big", typeof(long));
+            dt.Columns.Add("Price", typeof(decimal));
+            dt.Rows.Add(1, "ann", 5000000000L, 1.25m);
+            dt.Rows.Add(2, "bob", 1L, 0.5m);
             JsonHelper jh = JsonHelper.getInstance();
 
             string sTable = jh.Serialize(dt);
-            Assert.Equal("{\"Users\":[{\"Id\":1,\"Name\":\"ann\"},{\"Id\":2,\"Name\":\"bob\"}]}", sTable);
+            Assert.Equal("{\"Users\":[{\"Id\":1,\"Name\":\"ann\",\"Big\":5000000000,\"Price\":1.25},"
+                + "{\"Id\":2,\"Name\":\"bob\",\"Big\":1,\"Price\":0.5}]}", sTable);
             DataTable dtBack = jh.Deserialize<DataTable>(sTable);
             Assert.Equal("Users", dtBack.TableName);
             Assert.Equal(2, dtBack.Rows.Count);
             Assert.Equal("bob", dtBack.Rows[1]["Name"]);
             Assert.Equal("2", dtBack.Rows[1]["Id"]);
+            Assert.Equal("5000000000", dtBack.Rows[0]["Big"]);
+            Assert.Equal("1.25", dtBack.Rows[0]["Price"]);
 
             DataSet ds = new DataSet("S");
             ds.Tables.Add(dt);

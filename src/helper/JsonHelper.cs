@@ -234,8 +234,8 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.helper
 
             foreach (JProperty jp in jo.Properties())
             {
-                // Only string, date, boolean and integer tokens are copied, matched by their
-                // JTokenType name. Floats, nulls, arrays and objects leave the cell unset.
+                // Only string, date, boolean, integer and float tokens are copied, matched by their
+                // JTokenType name. Nulls, arrays and objects leave the cell unset.
                 switch (jp.Value.Type.ToString())
                 {
                     case "String":
@@ -248,7 +248,10 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.helper
                         drRslt[jp.Name] = (bool)jp.Value;
                         break;
                     case "Integer":
-                        drRslt[jp.Name] = (int)jp.Value;
+                        drRslt[jp.Name] = (long)jp.Value;
+                        break;
+                    case "Float":
+                        drRslt[jp.Name] = (double)jp.Value;
                         break;
                 }
             }
