@@ -72,6 +72,7 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.tests
             string sRecord = typeof(ICalculator).GetMethod("Record").ToString();
             Assert.Equal("Record", MetaDataFactory.GetMethod(sName, 0, sRecord).Name);
             Assert.Equal("Record", MetaDataFactory.GetMethod(sName, 0, sRecord).Name);
+            Assert.Equal("Record", MetaDataFactory.GetMethod(sName, 99, sRecord).Name);
             Assert.Throws<MissingMethodException>(() => MetaDataFactory.GetMethod(sName, 0, "Void Missing()"));
         }
     }

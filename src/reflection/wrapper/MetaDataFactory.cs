@@ -40,40 +40,37 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.reflection.wrapper
 
             MethodInfo[] mis = interface_type.GetMethods();
             MethodInfo mi = null;
-            if (i < mis.Length)
+            if (IsMessageShown)
+                Console.WriteLine("MetaDataFactory.GetMethod(): GetMethod(): interface-name = {0}({3}), required-method-name = {1}, assigned-index = {2}", sInterfaceName, sMethodFullName, i, interface_type.GetHashCode());
+            mi = (i < mis.Length) ? mis[i] : null;
+            if (mi == null || sMethodFullName != mi.ToString())
             {
                 if (IsMessageShown)
-                    Console.WriteLine("MetaDataFactory.GetMethod(): GetMethod(): interface-name = {0}({3}), required-method-name = {1}, assigned-index = {2}", sInterfaceName, sMethodFullName, i, interface_type.GetHashCode());
-                mi = mis[i];
-                if (sMethodFullName != mi.ToString())
+                    Console.WriteLine("\tindex is NOT correct: required-method-name = {0}, indexed-method-name = {1}", sMethodFullName, mi);
+                if (ht_method.ContainsKey(sMethodFullName))
                 {
+                    mi = (MethodInfo)ht_method[sMethodFullName];
                     if (IsMessageShown)
-                        Console.WriteLine("\tindex is NOT correct: required-method-name = {0}, indexed-method-name = {1}", sMethodFullName, mis[i].ToString());
-                    if (ht_method.ContainsKey(sMethodFullName))
+                        Console.WriteLine("\t\tmethod-map cache is matched: method-name = {0}", sMethodFullName);
+                }
+                else
+                {
+                    mi = null;
+                    for (int k = 0; k < mis.Length; k++)
                     {
-                        mi = (MethodInfo)ht_method[sMethodFullName];
-                        if (IsMessageShown)
-                            Console.WriteLine("\t\tmethod-map cache is matched: method-name = {0}", sMethodFullName);
-                    }
-                    else
-                    {
-                        mi = null;
-                        for (int k = 0; k < mis.Length; k++)
+                        if (sMethodFullName == mis[k].ToString())
                         {
-                            if (sMethodFullName == mis[k].ToString())
-                            {
-                                ht_method[sMethodFullName] = (mi = mis[k]);
-                                if (IsMessageShown)
-                                    Console.WriteLine("\t\tsearching is OK: method-name = {0} (cached)", sMethodFullName);
-                                break;
-                            }
-                        }
-                        if (mi == null)
-                        {
+                            ht_method[sMethodFullName] = (mi = mis[k]);
                             if (IsMessageShown)
-                                Console.WriteLine("\t\tsearching is FAILED: method-name = {0}", sMethodFullName);
-                            throw new System.MissingMethodException(string.Format("searching is failed: method-name = {0}", sMethodFullName));
+                                Console.WriteLine("\t\tsearching is OK: method-name = {0} (cached)", sMethodFullName);
+                            break;
                         }
+                    }
+                    if (mi == null)
+                    {
+                        if (IsMessageShown)
+                            Console.WriteLine("\t\tsearching is FAILED: method-name = {0}", sMethodFullName);
+                        throw new System.MissingMethodException(string.Format("searching is failed: method-name = {0}", sMethodFullName));
                     }
                 }
             }
