@@ -90,6 +90,10 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.tests
             File.WriteAllText(sFile, XML);
             XMLReaderHelper xrh = new XMLReaderHelper(sFile, null);
             Assert.False(xrh.reload());
+            File.WriteAllText(sFile, "<cfg><name>beta</name></cfg>");
+            File.SetLastWriteTime(sFile, DateTime.Now.AddSeconds(5));
+            Assert.True(xrh.reload());
+            Assert.Equal("beta", xrh.getSingleTagContent("/cfg/name"));
             File.WriteAllText(sFile, "<cfg><name>gamma</name></cfg>");
             File.SetLastWriteTime(sFile, DateTime.Now.AddSeconds(30));
             Assert.True(xrh.reload());

@@ -32,7 +32,7 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.util
             }
             else if (!string.IsNullOrEmpty(m_sFilePath))
             {
-                if (System.IO.File.GetLastWriteTime(m_sFilePath).Subtract(m_dtContentLastModify).TotalSeconds < 15)
+                if (System.IO.File.GetLastWriteTime(m_sFilePath) <= m_dtContentLastModify)
                 {
                     return false;
                 }
@@ -40,7 +40,7 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.util
                 try
                 {
                     m_xd.Load(m_sFilePath);
-                    m_dtContentLastModify = DateTime.Now;
+                    m_dtContentLastModify = System.IO.File.GetLastWriteTime(m_sFilePath);
                 }
                 catch (Exception exc)
                 {
@@ -220,7 +220,7 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.util
         public string FilePath
         { set
             {
-                if (value.Trim()[1] != ':')
+                if (!System.IO.Path.IsPathRooted(value.Trim()))
                     this.m_sFilePath = System.IO.Directory.GetCurrentDirectory() + System.IO.Path.DirectorySeparatorChar + value.Trim();
                 else
                     this.m_sFilePath = value;
