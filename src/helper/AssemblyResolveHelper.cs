@@ -23,6 +23,8 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.helper
         public void register(IAssemblyResolveHelper iarhExisted)
 		{
             m_sMFFilepath = iarhExisted.MFFilepath;
+            if (m_zf != null)
+                m_zf.Dispose();
             // A missing or unreadable zip file throws here, before anything is subscribed.
             m_zf = ZipFile.Read(m_sMFFilepath);
 
@@ -33,6 +35,8 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.helper
         public void register(string sMFFilepath, string[] asLibPath)
         {
             m_sMFFilepath = sMFFilepath;
+            if (m_zf != null)
+                m_zf.Dispose();
             m_zf = ZipFile.Read(m_sMFFilepath);
             
             m_asLibPath = asLibPath;
