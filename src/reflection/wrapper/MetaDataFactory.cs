@@ -39,10 +39,9 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.reflection.wrapper
             }
 
             MethodInfo[] mis = interface_type.GetMethods();
-            MethodInfo mi = null;
             if (IsMessageShown)
                 Console.WriteLine("MetaDataFactory.GetMethod(): GetMethod(): interface-name = {0}({3}), required-method-name = {1}, assigned-index = {2}", sInterfaceName, sMethodFullName, i, interface_type.GetHashCode());
-            mi = (i < mis.Length) ? mis[i] : null;
+            MethodInfo mi = (i < mis.Length) ? mis[i] : null;
             if (mi == null || sMethodFullName != mi.ToString())
             {
                 if (IsMessageShown)
