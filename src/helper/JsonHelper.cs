@@ -19,7 +19,7 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.helper
         /// Lazily created shared instance returned by getInstance; the public constructor still
         /// allows other instances.
         /// </summary>
-        private static JsonHelper m_jsonhelper;
+        private static JsonHelper s_jsonhelper;
 
         /// <summary>
         /// Dates are written with the given custom format through IsoDateTimeConverter. A new
@@ -155,11 +155,11 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.helper
 
         public static JsonHelper getInstance()
         {
-            if (m_jsonhelper == null)
+            if (s_jsonhelper == null)
             {
-                m_jsonhelper = new JsonHelper();
+                s_jsonhelper = new JsonHelper();
             }
-            return m_jsonhelper;
+            return s_jsonhelper;
         }
     }
     public class DataRowConverter : JsonConverter

@@ -247,9 +247,9 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.util
             m_xd = null;
         }
 
-        public XMLReaderHelper(string sFilePath, IDCILog ipdsl)
+        public XMLReaderHelper(string sFilePath, IDCILog idcil)
         {
-            m_logger = ipdsl;
+            m_logger = idcil;
             this.FilePath = sFilePath;
             try
             {
@@ -265,9 +265,9 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.util
             }
         }
 
-        public XMLReaderHelper(Stream stm, IDCILog ipdsl)
+        public XMLReaderHelper(Stream stm, IDCILog idcil)
         {
-            m_logger = ipdsl;
+            m_logger = idcil;
             m_dtContentLastModify = DateTime.Now;
 
             try

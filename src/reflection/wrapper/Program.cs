@@ -6,7 +6,7 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.reflection.wrapper
 {
     public interface IProxyInvocationHandler
     {
-        Object Invoke(Object proxy, MethodInfo method, Object[] parameters, Type[] typoTgtMethod);
+        Object Invoke(Object proxy, MethodInfo method, Object[] parameters, Type[] atypTgtMethod);
     }
 }
 

@@ -12,13 +12,13 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.reflection.wrapper
 {
     public class SpringApplicationContextProxy : IProxyInvocationHandler
     {
-        private object oTarget = null;
+        private object m_oTarget = null;
         /// <summary>
         /// Private, so handlers are only built inside NewInstance.
         /// </summary>
         private SpringApplicationContextProxy(object obj)
         {
-            oTarget = obj;
+            m_oTarget = obj;
         }
 
         public static object NewInstance(object oTgt)
@@ -32,21 +32,21 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.reflection.wrapper
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public object Invoke(object oProxy, MethodInfo miTgt, object[] aoTgtParam, Type[] typoTgtMethod)
+        public object Invoke(object oProxy, MethodInfo miTgt, object[] aoTgtParam, Type[] atypTgtMethod)
         {
             Object oRslt = null;
 
             // An open generic method cannot be invoked, so it is first closed with the call's type
-            // arguments. typoTgtMethod must hold one type per generic parameter, or
+            // arguments. atypTgtMethod must hold one type per generic parameter, or
             // MakeGenericMethod throws.
             if(miTgt.IsGenericMethod && miTgt.IsGenericMethodDefinition)
             {
                 if(MetaDataFactory.IsMessageShown)
                     Console.WriteLine("SpringApplicationContextProxy.Invoke(): generic method is bound: method-name = {0}", miTgt.Name);
-                miTgt = miTgt.MakeGenericMethod(typoTgtMethod);
+                miTgt = miTgt.MakeGenericMethod(atypTgtMethod);
             }
 
-            oRslt = miTgt.Invoke(oTarget, aoTgtParam);
+            oRslt = miTgt.Invoke(m_oTarget, aoTgtParam);
 
             return oRslt;
         }
