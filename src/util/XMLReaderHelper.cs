@@ -99,7 +99,7 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.util
                 if (sValue != null)
                 {
                     sValue = sValue.Trim();
-                    DefaultValue = ((sValue == "1" || sValue.ToUpper()[0] == 'Y') ? 1 : 0) != 0;
+                    DefaultValue = sValue == "1" || sValue.ToUpper()[0] == 'Y';
                 }
             }
             catch (Exception)

@@ -27,9 +27,8 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.reflection.wrapper
 
         public static MethodInfo GetMethod(string sInterfaceName, int i, string sMethodFullName)
         {
-            Type interface_type = null;
-            var kv = ((KeyValuePair<Type, Hashtable>)(s_htTypeMap[sInterfaceName]));
-            interface_type = kv.Key;
+            var kv = (KeyValuePair<Type, Hashtable>)s_htTypeMap[sInterfaceName];
+            Type interface_type = kv.Key;
 
             var ht_method = kv.Value;
             if (ht_method == null)
