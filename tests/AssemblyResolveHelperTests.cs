@@ -1,5 +1,5 @@
 /*
- * Job 6: AssemblyResolveHelper finds assemblies under library prefixes inside a zip and on disk.
+ * AssemblyResolveHelper finds assemblies under library prefixes inside a zip and on disk.
  */
 using System;
 using System.IO;

@@ -1,5 +1,5 @@
 /*
- * Job 7: DCIConfigurationHelper opens the AppDomain's config file and protects a section with
+ * DCIConfigurationHelper opens the AppDomain's config file and protects a section with
  * DDSProtectionProvider. Under Mono the protected copy is saved to a separate file and never reopened.
  */
 using System;

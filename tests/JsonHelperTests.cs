@@ -1,5 +1,5 @@
 /*
- * Jobs 1-3: JsonHelper to and from JSON, with DataTable and DataSet through their converters.
+ * JsonHelper to and from JSON, with DataTable and DataSet through their converters.
  */
 using System;
 using System.Data;

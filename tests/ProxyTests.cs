@@ -1,5 +1,5 @@
 /*
- * Job 8: SpringApplicationContextProxy.NewInstance through ProxyFactory, and the MetaDataFactory
+ * SpringApplicationContextProxy.NewInstance through ProxyFactory, and the MetaDataFactory
  * look-up rules the emitted methods rest on.
  */
 using System;

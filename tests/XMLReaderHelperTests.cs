@@ -1,5 +1,5 @@
 /*
- * Jobs 4-5: XMLReaderHelper over a file and a stream, its error paths, reload and save.
+ * XMLReaderHelper over a file and a stream, its error paths, reload and save.
  */
 using System;
 using System.Collections.Generic;
